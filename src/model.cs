@@ -54,7 +54,7 @@ namespace Daz_to_VAR_Converter
                 Properties.Settings.Default.CreatorName = value;
                
                 OnPropertyChanged("CreatorName");
-                OnPropertyChanged("VarFileName");
+                OnPropertyChanged("VARFileName");
             }
         }
         public string? CharacterName
@@ -65,7 +65,7 @@ namespace Daz_to_VAR_Converter
                 Properties.Settings.Default.CharacterName = value;
 
                 OnPropertyChanged("CharacterName");
-                OnPropertyChanged("VarFileName");
+                OnPropertyChanged("VARFileName");
             }
         }
 
@@ -154,9 +154,10 @@ namespace Daz_to_VAR_Converter
 
             if (charName)
             {
-                // string.Replace throws on a null or empty oldValue, so CreatorName must be set
-                // before this runs.
-                temp = temp.Replace(CreatorName, "");
+                // string.Replace throws on a null or empty oldValue, so with no creator set the
+                // name is kept whole.
+                if (!string.IsNullOrEmpty(CreatorName))
+                    temp = temp.Replace(CreatorName, "");
                 temp = temp.Trim(' ');
             }
 
