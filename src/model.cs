@@ -311,9 +311,7 @@ namespace Daz_to_VAR_Converter
 
                     // Order matters. Textures are written before the save file because
                     // IsAssetInCreatedVAR checks the log for them. Meta is written after the loop
-                    // because it lists whatever varZip holds at that moment. saveO is edited in
-                    // place and not cloned, so changes made for one character duf are still there
-                    // for the next.
+                    // because it lists whatever varZip holds at that moment.
                     foreach (DufClass dufClass in dufClasses)
                     {
                         //Store textures
@@ -487,7 +485,21 @@ namespace Daz_to_VAR_Converter
                 List<Asset> addAssets = new List<Asset>();
                 foreach (Asset asset in morphAssets)
                 {
-                    JObject? json = DazReader.SafeReadText(asset.sourcePath);
+                    // In zip mode sourcePath names an archive entry, not a file on disk.
+                    JObject? json;
+                    if (IsZip)
+                    {
+                        if (asset.sourcePath == null) continue;
+                        ZipArchiveEntry? entry = dufZip.GetEntry(asset.sourcePath);
+                        using (var memstream = new MemoryStream())
+                        {
+                            using (Stream s = entry.Open())
+                                s.CopyTo(memstream);
+                            json = DazReader.SafeReadText(memstream);
+                        }
+                    }
+                    else
+                        json = DazReader.SafeReadText(asset.sourcePath);
 
                     JObject modifier_library = null;
                     if (json != null && json["modifier_library"] != null)
@@ -514,7 +526,7 @@ namespace Daz_to_VAR_Converter
                                 if (string.IsNullOrEmpty(path))
                                 {
                                     Log.Write("Morph asset does not have a proper path defined. Will attempt to fix. Asset source " + asset.name + " problem reference " + target);
-                                    path = Path.GetDirectoryName(asset.dazPath) + "/" + target + ".dsf";
+                                    path = Path.GetDirectoryName(asset.dazPath).Replace('\\', '/') + "/" + target + ".dsf";
                                 }
 
                                 // Only "value" formulas that point at another morph become
@@ -526,7 +538,7 @@ namespace Daz_to_VAR_Converter
                                     // Fewer than two entries throws, and the catch below then
                                     // abandons the whole scan.
                                     float value2 = (float)value["operations"][1]["val"];
-                                    Asset morphAsset = new Asset(target, path, new List<string>(), AssetType.morph, value2);
+                                    Asset morphAsset = new Asset(target, path, paths, AssetType.morph, value2);
                                     addAssets.Add(morphAsset);
                                 }
                             }
@@ -734,6 +746,9 @@ namespace Daz_to_VAR_Converter
         {
             if (dufClass.isCharacter == true)
             {
+                // The template is cloned so that each character duf starts from the unmodified
+                // save.
+                saveO = (JObject)saveO.DeepClone();
                 JObject atomtype = (JObject)saveO.SelectToken("atoms").Where(x => (string)x["type"] == "Person").FirstOrDefault();
                 JObject geometry = (JObject)atomtype.SelectToken("storables").Where(x => (string)x["id"] == "geometry").FirstOrDefault();
                 geometry["character"] = dufClass.character;
