@@ -192,7 +192,7 @@ namespace Daz_to_VAR_Converter
                     IsZip = false;
                     // A single .duf is processed only when DazContentPaths.FoundPaths is true.
                     if (DazContentPaths.FoundPaths)
-                        Task.Run(() => StartAsyncDuf());
+                        await Task.Run(() => StartAsyncDuf());
                 }
             }
         }
@@ -245,7 +245,8 @@ namespace Daz_to_VAR_Converter
 
                     using (var memstream = new MemoryStream())
                     {
-                        entry.Open().CopyTo(memstream);
+                        using (Stream s = entry.Open())
+                            s.CopyTo(memstream);
                         JObject? dufContent = DazReader.SafeReadText(memstream);
 
                         var dufClass = new DufClass(this, dufContent, path, paths);
@@ -263,8 +264,6 @@ namespace Daz_to_VAR_Converter
 
                 await ProcessDufsAsync();
 
-                dufZip.Dispose();
-
             }
             catch (Exception e)
             {
@@ -273,6 +272,10 @@ namespace Daz_to_VAR_Converter
                 {
                     alreadyWritenFiles.Insert(0, "CRITICAL FAILURE in AsyncZip" + e.Message);
                 }));
+            }
+            finally
+            {
+                zip.Dispose();
             }
          }
 
@@ -430,17 +433,20 @@ namespace Daz_to_VAR_Converter
                 // unchanged.
                 if (filePath.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
                 {
-                    Image imageOut = Image.Load(thumbEntry.Open());
+                    using (Stream s = thumbEntry.Open())
+                    using (Image imageOut = Image.Load(s))
+                    {
+                        JpegEncoder encoder = new JpegEncoder();
+                        encoder.Quality = 100;
 
-                    JpegEncoder encoder = new JpegEncoder();
-                    encoder.Quality = 100;
-
-                    imageOut.SaveAsJpeg(memStreamOut, encoder);
+                        imageOut.SaveAsJpeg(memStreamOut, encoder);
+                    }
                     filePath = Path.ChangeExtension(filePath, "jpg");
                 }
                 else
                 {
-                    thumbEntry.Open().CopyTo(memStreamOut);
+                    using (Stream s = thumbEntry.Open())
+                        s.CopyTo(memStreamOut);
                 }
             }
             else //directory
@@ -450,12 +456,13 @@ namespace Daz_to_VAR_Converter
 
                 if (filePath.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
                 {
-                    Image imageOut = Image.Load(asset.dazPath);
+                    using (Image imageOut = Image.Load(asset.dazPath))
+                    {
+                        JpegEncoder encoder = new JpegEncoder();
+                        encoder.Quality = 100;
 
-                    JpegEncoder encoder = new JpegEncoder();
-                    encoder.Quality = 100;
-
-                    imageOut.SaveAsJpeg(memStreamOut, encoder);
+                        imageOut.SaveAsJpeg(memStreamOut, encoder);
+                    }
                     filePath = Path.ChangeExtension(filePath, "jpg");
                 }
                 else
@@ -588,7 +595,8 @@ namespace Daz_to_VAR_Converter
 
                     ZipArchiveEntry mmEntry = dufZip.GetEntry(asset.sourcePath);
                     MemoryStream memoryStream = new MemoryStream();
-                    mmEntry.Open().CopyTo(memoryStream);
+                    using (Stream s = mmEntry.Open())
+                        s.CopyTo(memoryStream);
                     json = DazReader.SafeReadText(memoryStream);
                 }
                 else //directory
@@ -901,6 +909,7 @@ namespace Daz_to_VAR_Converter
             catch (Exception e)
             {
                 Log.Write("Failed to copy from source file", e);
+                LogMessage("Failed to copy from source file " + e.Message);
             }
             
 
