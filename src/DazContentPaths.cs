@@ -17,7 +17,7 @@ namespace Daz_to_VAR_Converter
         public static bool FoundPaths
         {
             get {
-                return ContentPaths == null || ContentPaths.Count == 0 ? false : true; 
+                return ContentPaths != null && ContentPaths.Count > 0;
             }
         } 
         static List<string> ContentPaths { get; set; }

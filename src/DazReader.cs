@@ -78,7 +78,6 @@ namespace Daz_to_VAR_Converter
             MemoryStream decompressed = new MemoryStream();
             if (IsGzip(input))
             {
-                using (MemoryStream output = new MemoryStream())
                 using (GZipStream dstream = new GZipStream(input, CompressionMode.Decompress))
                 {
                     dstream.CopyTo(decompressed);
@@ -114,9 +113,6 @@ namespace Daz_to_VAR_Converter
             source.Read(arr, 0, 3);
             source.Position = 0;
             return IsGzip(arr);
-        }
-        private static void Read()
-        {
         }
     }
 }

@@ -61,7 +61,6 @@ public class DufClass
                         string name = (string)item["id"];
                         string path = (string)item["url"];
                         path = path.Split('#').First();
-                        string parent = (string)item["parent"];
                         float val = (float)item["channel"]["current_value"];
                         var asset = new Asset(name, path, zipPaths, AssetType.morph, val);
                        
@@ -109,10 +108,6 @@ public class DufClass
             Log.Write("Duf is not valid Genesis 2", ex);
             IsValidG2 = false;
         }
-    }
-
-    private void AddMorphAsset(Asset asset)
-    {
     }
 
     public Asset? GetTextureAsset(AssetType assetType, string textureRegion)

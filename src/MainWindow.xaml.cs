@@ -59,10 +59,6 @@ namespace Daz_to_VAR_Converter
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
             {
                 string[] filePaths = (string[])e.Data.GetData(DataFormats.FileDrop);
-                string path = filePaths[0];
-                string extension = Path.GetExtension(path);
-                if(Path.GetExtension(path).Equals(".zip", StringComparison.OrdinalIgnoreCase)) { }
-                if(Path.GetExtension(path).Equals(".duf", StringComparison.OrdinalIgnoreCase)) { }
                 Properties.Settings.Default.InputPath = filePaths[0];
             }
             

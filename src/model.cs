@@ -116,8 +116,7 @@ namespace Daz_to_VAR_Converter
             {
                 // The new input path becomes the character name. For example, "C:\in\Foo Bar!.zip"
                 // with CreatorName "Foo" gives "Foo Bar", then "Bar".
-                string? temp = SanitizeString(e.NewValue.ToString(), true);
-                CharacterName = temp;
+                CharacterName = SanitizeString(e.NewValue.ToString(), true);
             }
         }
 
@@ -181,7 +180,7 @@ namespace Daz_to_VAR_Converter
                 {
                     IsZip = true;
                     // The archive is handed to StartAsyncZip, which disposes it after processing.
-                    ZipArchive zip = ZipFile.OpenRead(Daz_to_VAR_Converter.Properties.Settings.Default.InputPath);
+                    ZipArchive zip = ZipFile.OpenRead(InputPath);
 
                     // Work runs off the UI thread, which is why every log insert goes through the
                     // Dispatcher.
@@ -692,8 +691,8 @@ namespace Daz_to_VAR_Converter
                     Asset normal = dufClass.GetTextureAsset(AssetType.textureNormal, region);
 
                     textures[reg + "DiffuseUrl"] = GetFilePath(diffuse, true);
-                    textures[reg + "SpecularUrl"] = GetFilePath(specular, true); ;
-                    textures[reg + "NormalUrl"] = GetFilePath(normal, true); ;
+                    textures[reg + "SpecularUrl"] = GetFilePath(specular, true);
+                    textures[reg + "NormalUrl"] = GetFilePath(normal, true);
 
                 }
 
@@ -741,7 +740,7 @@ namespace Daz_to_VAR_Converter
             // alreadyWritenFiles holds log lines such as "ADDING Custom/.../skin.jpg". Any line
             // ending with the asset's file name counts (case-insensitive), even if it came from
             // another asset. A null asset returns false.
-            return alreadyWritenFiles.Where(x => x.EndsWith(Path.GetFileName(filename), StringComparison.OrdinalIgnoreCase)).Any();
+            return alreadyWritenFiles.Where(x => x.EndsWith(filename, StringComparison.OrdinalIgnoreCase)).Any();
         }
 
         /// <summary>
@@ -836,8 +835,8 @@ namespace Daz_to_VAR_Converter
                     else
                     {
                         textures[reg + "DiffuseUrl"] = GetFilePath(diffuse, true);
-                        textures[reg + "SpecularUrl"] = GetFilePath(specular, true); ;
-                        textures[reg + "NormalUrl"] = GetFilePath(normal, true); ;
+                        textures[reg + "SpecularUrl"] = GetFilePath(specular, true);
+                        textures[reg + "NormalUrl"] = GetFilePath(normal, true);
                     }
   
                 }
@@ -1019,7 +1018,7 @@ namespace Daz_to_VAR_Converter
                 case AssetType.saveThumb:
                     // "Foo.duf.png" becomes "Foo.png" and then, with CharacterName "Bar",
                     // "Saves/scene/Bar.png".
-                    file = file = file.Replace(".duf", "");
+                    file = file.Replace(".duf", "");
                     file = ReplaceFileName(file, CharacterName);
                     path = @"Saves/scene/" + file;
                     break;
@@ -1093,8 +1092,6 @@ namespace Daz_to_VAR_Converter
             {
                 alreadyWritenFiles.Insert(0, "ADDING " + zipEntryName);
             }));
-
-            System.Windows.Application.Current.Dispatcher.CheckAccess();
         }
 
     }
