@@ -164,12 +164,12 @@ public class DufClass
                 {
                    return false;
                 }
-                var thing = (JArray?)o["scene"]["materials"];
-                if (thing != null)
+                var materials = (JArray?)o["scene"]["materials"];
+                if (materials != null)
             {
                         // Picks the first material whose id starts with the region name, ignoring
                         // case.
-                        var material = thing.Where(x => ((string)x["id"]).StartsWith(textureRegion, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                        var material = materials.Where(x => ((string)x["id"]).StartsWith(textureRegion, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                         if(material == null)
                         {
                             return false;

@@ -86,18 +86,18 @@ namespace Daz_to_VAR_Converter
 
         private void Output_Button_Click(object sender, RoutedEventArgs e)
         {
-            VistaFolderBrowserDialog ofd = new VistaFolderBrowserDialog();
+            VistaFolderBrowserDialog fbd = new VistaFolderBrowserDialog();
             
             // The saved output is already a folder, so its parent folder is preselected.
             string path = Path.GetDirectoryName(Properties.Settings.Default.OutputPath);
             if(Directory.Exists(path))
             {
-                ofd.SelectedPath = path;
+                fbd.SelectedPath = path;
             }
-            bool? result = ofd.ShowDialog();
+            bool? result = fbd.ShowDialog();
             if (result == true)
             {
-                Properties.Settings.Default.OutputPath = ofd.SelectedPath;
+                Properties.Settings.Default.OutputPath = fbd.SelectedPath;
             }
         }
     }

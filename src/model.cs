@@ -415,7 +415,7 @@ namespace Daz_to_VAR_Converter
             }
 
             var metaStream = ToMemoryStream(meta);
-            AddZipEntryAsync(metaStream, @"meta.json");
+            AddZipEntry(metaStream, @"meta.json");
         }
 
         private async Task StoreThumbnailAsync(Asset asset)
@@ -466,15 +466,15 @@ namespace Daz_to_VAR_Converter
                 }
                 else
                 {
-                    using (FileStream thumbEntry = File.OpenRead(asset.dazPath))
+                    using (FileStream thumbFile = File.OpenRead(asset.dazPath))
                     {
-                        thumbEntry.CopyTo(memStreamOut);
+                        thumbFile.CopyTo(memStreamOut);
                     }
                 }
             }
             
 
-            AddZipEntryAsync(memStreamOut, filePath);
+            AddZipEntry(memStreamOut, filePath);
         }
 
         /// <summary>
@@ -516,17 +516,17 @@ namespace Daz_to_VAR_Converter
                         string id = (string)modifier_library["id"];
                         if (modifier_library["formulas"] != null)
                         {
-                            foreach (JObject value in (JArray)modifier_library["formulas"])
+                            foreach (JObject formula in (JArray)modifier_library["formulas"])
                             {
                                 // The output string is URL-escaped, so it is unescaped before the
                                 // regex runs.
-                                string output = Uri.UnescapeDataString((string)value["output"]);
+                                string output = Uri.UnescapeDataString((string)formula["output"]);
 
                                 //Analyse yhe "output" part of DSF morph and get the morph target
                                 Match m = dsfOutputRX.Match(output);
                                 string path = m.Groups["path"].Value;
                                 string target = m.Groups["target"].Value;
-                                string formula = m.Groups["operation"].Value;
+                                string operation = m.Groups["operation"].Value;
                 
                                 //We encounter duf files where the output path is blank
                                 if (string.IsNullOrEmpty(path))
@@ -538,13 +538,13 @@ namespace Daz_to_VAR_Converter
                                 // Only "value" formulas that point at another morph become
                                 // dependent assets. A formula whose target equals this modifier's
                                 // id is the morph driving itself.
-                                if (formula == "value" && target != id && !string.IsNullOrEmpty(path))
+                                if (operation == "value" && target != id && !string.IsNullOrEmpty(path))
                                 {
                                     // The weight is read from the second entry of "operations".
                                     // Fewer than two entries throws, and the catch below then
                                     // abandons the whole scan.
-                                    float value2 = (float)value["operations"][1]["val"];
-                                    Asset morphAsset = new Asset(target, path, paths, AssetType.morph, value2);
+                                    float weight = (float)formula["operations"][1]["val"];
+                                    Asset morphAsset = new Asset(target, path, paths, AssetType.morph, weight);
                                     addAssets.Add(morphAsset);
                                 }
                             }
@@ -592,9 +592,9 @@ namespace Daz_to_VAR_Converter
                 {
                     if (asset.sourcePath == null) return;
 
-                    ZipArchiveEntry mmEntry = dufZip.GetEntry(asset.sourcePath);
+                    ZipArchiveEntry dsfEntry = dufZip.GetEntry(asset.sourcePath);
                     MemoryStream memoryStream = new MemoryStream();
-                    using (Stream s = mmEntry.Open())
+                    using (Stream s = dsfEntry.Open())
                         s.CopyTo(memoryStream);
                     json = DazReader.SafeReadText(memoryStream);
                 }
@@ -613,12 +613,12 @@ namespace Daz_to_VAR_Converter
                 if (modifierlib != null)
                 {
                     // Every modifier maps to the same vmi/vmb names derived from the asset.
-                    // AddZipEntryAsync ignores repeated names, so only the first modifier's pair
+                    // AddZipEntry ignores repeated names, so only the first modifier's pair
                     // ends up in the archive.
-                    foreach (JObject jso in modifierlib)
+                    foreach (JObject modifier in modifierlib)
                     {
                         DAZMorph converter = new DAZMorph();
-                        converter.Import(jso);
+                        converter.Import(modifier);
 
                         JObject? vmiJson = converter.GetMetaJSON();
 
@@ -632,9 +632,9 @@ namespace Daz_to_VAR_Converter
                             string vmiPath = Path.ChangeExtension(GetFilePath(asset), "vmi");
                             string vmbPath = Path.ChangeExtension(GetFilePath(asset), "vmb");
 
-                            var stream1 = ToMemoryStream(vmiJson);
-                            AddZipEntryAsync(stream1, vmiPath);
-                            AddZipEntryAsync(vmbmemoryStream, vmbPath);
+                            var vmiStream = ToMemoryStream(vmiJson);
+                            AddZipEntry(vmiStream, vmiPath);
+                            AddZipEntry(vmbmemoryStream, vmbPath);
                         }
                     }
                 }
@@ -697,7 +697,7 @@ namespace Daz_to_VAR_Converter
                 }
 
                 var mStream = ToMemoryStream(appearance);
-                AddZipEntryAsync(mStream, GetFilePath(dufClass.dufPath));
+                AddZipEntry(mStream, GetFilePath(dufClass.dufPath));
             }
         }
 
@@ -711,8 +711,8 @@ namespace Daz_to_VAR_Converter
         {
             if (dufClass.isCharacter == true)
             {
-                var atomtype = saveO["atoms"].Where(x => (string)x["type"] == "Person").FirstOrDefault();
-                var storables = (JArray)atomtype["storables"];
+                var personAtom = saveO["atoms"].Where(x => (string)x["type"] == "Person").FirstOrDefault();
+                var storables = (JArray)personAtom["storables"];
 
                 JObject appearance = new JObject();
                 appearance["setUnlistedParamsToDefault"] = "true";
@@ -723,7 +723,7 @@ namespace Daz_to_VAR_Converter
 
                 // The result is "Custom/Atom/Person/Appearance/Preset_<name>.vap", where <name> is
                 // the base name of the duf's destination path.
-                AddZipEntryAsync(mStream, "Custom/Atom/Person/Appearance/Preset_" + fName + ".vap");
+                AddZipEntry(mStream, "Custom/Atom/Person/Appearance/Preset_" + fName + ".vap");
             }
         }
 
@@ -756,8 +756,8 @@ namespace Daz_to_VAR_Converter
                 // The template is cloned so that each character duf starts from the unmodified
                 // save.
                 saveO = (JObject)saveO.DeepClone();
-                JObject atomtype = (JObject)saveO.SelectToken("atoms").Where(x => (string)x["type"] == "Person").FirstOrDefault();
-                JObject geometry = (JObject)atomtype.SelectToken("storables").Where(x => (string)x["id"] == "geometry").FirstOrDefault();
+                JObject personAtom = (JObject)saveO.SelectToken("atoms").Where(x => (string)x["type"] == "Person").FirstOrDefault();
+                JObject geometry = (JObject)personAtom.SelectToken("storables").Where(x => (string)x["id"] == "geometry").FirstOrDefault();
                 geometry["character"] = dufClass.character;
 
 
@@ -771,13 +771,13 @@ namespace Daz_to_VAR_Converter
                 }
 
                 //Write textures into Save
-                JObject textures = (JObject)atomtype.SelectToken("storables").Where(x => (string)x["id"] == "textures").FirstOrDefault();
+                JObject textures = (JObject)personAtom.SelectToken("storables").Where(x => (string)x["id"] == "textures").FirstOrDefault();
                 // The Person atom may lack a textures storable, so one is created. The Person
                 // atom, its geometry storable and its morphs array must already exist in
                 // Save.json.
                 if (textures == null)
                 {
-                    var storables = (JArray)atomtype.SelectToken("storables");
+                    var storables = (JArray)personAtom.SelectToken("storables");
                     JObject newtextures = new JObject();
                     newtextures["id"] = "textures";
 
@@ -801,12 +801,12 @@ namespace Daz_to_VAR_Converter
                     if (reg == "irises")
                     {
 
-                        JObject? irises = (JObject)atomtype.SelectToken("storables").Where(x => (string)x["id"] == "irises").FirstOrDefault();
+                        JObject? irises = (JObject)personAtom.SelectToken("storables").Where(x => (string)x["id"] == "irises").FirstOrDefault();
                         if (irises == null)
                         {
                             irises = new JObject();
                             irises["id"] = "irises";
-                            ((JArray)atomtype.SelectToken("storables")).Add(irises);
+                            ((JArray)personAtom.SelectToken("storables")).Add(irises);
                         }
 
                         string diffuseuri = GetFilePath(diffuse, true);
@@ -847,7 +847,7 @@ namespace Daz_to_VAR_Converter
 
                 var stream = ToMemoryStream(saveO);
                 string filename = Path.GetFileNameWithoutExtension(GetFilePath(dufClass.dufPath));
-                AddZipEntryAsync(stream, "Saves/scene/" + filename + ".json");
+                AddZipEntry(stream, "Saves/scene/" + filename + ".json");
             }
         }
 
@@ -862,20 +862,20 @@ namespace Daz_to_VAR_Converter
             if (asset == null || asset.sourcePath == null) return;
 
             // The log stores "ADDING <entry name>" lines, so this matches only a line equal to the
-            // raw source path. Repeated archive names are also stopped in AddZipEntryAsync.
+            // raw source path. Repeated archive names are also stopped in AddZipEntry.
             if (alreadyWritenFiles.Contains(asset.sourcePath))
                 return;
 
-            ZipArchiveEntry? thumbEntry = source.GetEntry(asset.sourcePath);
+            ZipArchiveEntry? sourceEntry = source.GetEntry(asset.sourcePath);
 
             MemoryStream memStreamOut = new MemoryStream();
 
-            using (Stream s = thumbEntry.Open())
+            using (Stream s = sourceEntry.Open())
             {
                 s.CopyTo(memStreamOut);
             }
 
-            AddZipEntryAsync(memStreamOut, GetFilePath(asset));
+            AddZipEntry(memStreamOut, GetFilePath(asset));
             return;
         }
 
@@ -897,12 +897,12 @@ namespace Daz_to_VAR_Converter
                 if(path == null) return;
 
                 MemoryStream memStreamOut = new MemoryStream();
-                using (FileStream thumbFile = File.OpenRead(path))
+                using (FileStream sourceFile = File.OpenRead(path))
                 {
-                    thumbFile.CopyTo(memStreamOut);
+                    sourceFile.CopyTo(memStreamOut);
                 }
 
-                AddZipEntryAsync(memStreamOut, GetFilePath(asset));
+                AddZipEntry(memStreamOut, GetFilePath(asset));
                 return;
             }
             catch (Exception e)
@@ -921,10 +921,10 @@ namespace Daz_to_VAR_Converter
         /// <returns></returns>
         private MemoryStream ToMemoryStream(JObject jobject)
         {
-            MemoryStream memStrem = new MemoryStream();
+            MemoryStream memStream = new MemoryStream();
             // leaveOpen keeps the stream alive after the writer is disposed. Encoding.UTF8 starts
             // the output with a byte order mark.
-            using (StreamWriter sw = new StreamWriter(memStrem, Encoding.UTF8, 1024, true))
+            using (StreamWriter sw = new StreamWriter(memStream, Encoding.UTF8, 1024, true))
             using (JsonTextWriter writer = new JsonTextWriter(sw))
             {
                 JsonSerializer serializer = new JsonSerializer();
@@ -934,9 +934,9 @@ namespace Daz_to_VAR_Converter
                 sw.Flush();
             }
             // WriteTo ignores the position, but anything that reads the stream needs it rewound.
-            memStrem.Seek(0, SeekOrigin.Begin);
+            memStream.Seek(0, SeekOrigin.Begin);
 
-            return memStrem;
+            return memStream;
         }
 
         /// <summary>
@@ -1072,7 +1072,7 @@ namespace Daz_to_VAR_Converter
         /// </summary>
         /// <param name="memStreamIn"></param>
         /// <param name="zipEntryName"></param>
-        private void AddZipEntryAsync(MemoryStream memStreamIn, string zipEntryName)
+        private void AddZipEntry(MemoryStream memStreamIn, string zipEntryName)
         {
             // The first entry written under a name wins. A later call with the same name returns
             // without writing, logging or closing its stream.
