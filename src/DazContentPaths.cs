@@ -1,11 +1,7 @@
 using Microsoft.Win32;
-using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
-using System.Security.AccessControl;
-using System.Text.Encodings.Web;
 
 namespace Daz_to_VAR_Converter
 {

@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using System;
-using System.Collections.Generic;
 using System.IO.Compression;
 using System.IO;
 

@@ -1,12 +1,7 @@
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Newtonsoft.Json.Schema;
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http.Headers;
-using static System.Net.WebRequestMethods;
 
 namespace Daz_to_VAR_Converter;
 /// <summary>

@@ -1,11 +1,7 @@
 using System;
-using System.Data;
 using System.Diagnostics;
-using System.Formats.Asn1;
 using System.IO;
-using System.IO.Compression;
 using System.Windows;
-using System.Windows.Controls;
 using Ookii.Dialogs.Wpf;
 
 namespace Daz_to_VAR_Converter
