@@ -296,14 +296,14 @@ namespace Daz_to_VAR_Converter
                     JObject? presetBase;
                     // Relative paths resolve against the current working directory, not the
                     // executable's folder.
-                    using (StreamReader file = System.IO.File.OpenText(".\\Assets\\Preset_Skin.vap"))
+                    using (StreamReader file = File.OpenText(".\\Assets\\Preset_Skin.vap"))
                     using (JsonTextReader reader = new JsonTextReader(file))
                     {
                         presetBase = (JObject)JToken.ReadFrom(reader);
                     }
 
                     JObject? saveO;
-                    using (StreamReader file = System.IO.File.OpenText(".\\Assets\\Save.json"))
+                    using (StreamReader file = File.OpenText(".\\Assets\\Save.json"))
                     using (JsonTextReader reader = new JsonTextReader(file))
                     {
                         saveO = (JObject)JToken.ReadFrom(reader);
